@@ -1,4 +1,4 @@
-using Jalvivex.Licensing.ClientSDK.Models;
+using Models;
 using System;
 
 namespace Jalvivex.Licensing.ClientSDK;

@@ -1,4 +1,4 @@
-using Jalvivex.Licensing.ClientSDK.Models;
+using Models;
 
 namespace Jalvivex.Licensing.ClientSDK;
 

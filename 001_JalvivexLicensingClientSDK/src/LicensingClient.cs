@@ -5,7 +5,7 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
-using Jalvivex.Licensing.Models;
+using Models;
 using Microsoft.Extensions.Options;
 
 namespace Jalvivex.Licensing.ClientSDK;

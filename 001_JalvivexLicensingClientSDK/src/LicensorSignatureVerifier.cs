@@ -1,4 +1,4 @@
-using Jalvivex.Licensing.ClientSDK.Models;
+using Models;
 using System;
 using System.Collections.Generic;
 using System.Security.Cryptography;
@@ -19,7 +19,7 @@ internal static class LicensorSignatureVerifier
     /// </summary>
     private static readonly IReadOnlyDictionary<string, string> PublicKeysByKeyId = new Dictionary<string, string>
     {
-        ["test-2026-05"] = "MHYwEAYHKoZIzj0CAQYFK4EEACIDYgAEw7MDiVDjudPgUJO6/RgzEcH/dH0GkE1s08q/ji/0aA+IMP3tUw2XM7Qe0sq8lsaEU2L62BKN+fC7FyjJprAzfcDp9nljKBuNMugbqBNuQsnK2NIPugR4b0OtMHCVw0EH"
+        ["test-2026-05"] = "MHYwEAYHKoZIzj0CAQYFK4EEACIDYgAEq6099OHbCUcXGqHPFsQ97MCDDEyD5R/UXHuCUo8tLjZckVK4Ws6PYA8cAcTreWpE6F8an0ACM4nCDgACzAHfOxvjKiOPaJrkliF3Xn2ZB+9Ib/hOpGsi4Nwa00n5I4lX"
     };
 
     internal static void VerifyOrThrow<T>(SignedResponse<T> signed)

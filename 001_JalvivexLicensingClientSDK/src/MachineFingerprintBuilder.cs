@@ -1,4 +1,4 @@
-using Jalvivex.Licensing.ClientSDK.Models;
+using Models;
 using System;
 using System.Security.Cryptography;
 using System.Text;

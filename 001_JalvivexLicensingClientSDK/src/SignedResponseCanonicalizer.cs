@@ -1,4 +1,4 @@
-using Jalvivex.Licensing.ClientSDK.Models;
+using Models;
 using System;
 using System.Text.Json;
 using System.Text.Json.Serialization;
@@ -25,7 +25,7 @@ internal static class SignedResponseCanonicalizer
     /// Copies every envelope field except the signature, then canonicalizes the JSON so that
     /// property order and formatting do not change the bytes.
     /// </summary>
-    private static byte[] Canonicalize<TPayload>(
+    internal static byte[] Canonicalize<TPayload>(
         SignedResponse<TPayload> signed,
         JsonTypeInfo<SignedResponseUnsigned<TPayload>> typeInfo)
     {

@@ -13,7 +13,7 @@ namespace Jalvivex.Licensing.Server.Host;
 public class LicensingProgram
 {
     /// <summary>PostgreSQL / license API data access singleton (<c>DBMS_CONNECTION</c>).</summary>
-    public static DBAccess DBAccess = new DBMS.DBAccess();
+    public static DBAccess DBAccess = new DBMS.PostgreSQL();
 
     private static LicensingSmtpOptions? _smtpOptions;
 
