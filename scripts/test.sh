@@ -7,7 +7,8 @@ su postgres -c "dropdb --if-exists licensing_tests && createdb -O licensing lice
 export LICENSING_TEST_DB="Host=127.0.0.1;Port=5432;Username=licensing;Password=licensing;Database=licensing_tests"
 log=$(mktemp)
 status=0
-dotnet test Jalvivex.Licensing.slnx 2>&1 | tee "$log" || status=$?
+dotnet build Jalvivex.Licensing.slnx
+dotnet test Jalvivex.Licensing.slnx --no-build 2>&1 | tee "$log" || status=$?
 # One plain summary line: "N passed, N failed".
 summary=$(grep -Eo 'Failed: +[0-9]+, Passed: +[0-9]+' "$log" | tail -n 1 || true)
 if [ -n "$summary" ]; then

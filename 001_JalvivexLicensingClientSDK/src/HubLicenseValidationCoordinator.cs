@@ -722,9 +722,9 @@ public sealed class HubLicenseValidationCoordinator : IHubLicenseValidationCoord
             || (s.Phase == HubLicenseOperationalPhase.Grace
                 && s.FailureReasonKind != HubLicenseFailureReasonKind.None));
 
-        // A mixed state, where some bindings work and others failed, is shown as a count message
-        // ahead of the alert kind. For example, "1 of 3 ... license(s)".
-        if (bindingStates.Count(s => s.Phase is HubLicenseOperationalPhase.Valid or HubLicenseOperationalPhase.Grace) > 0
+        // A mixed state, where some bindings are valid and others failed, is shown as a count
+        // message ahead of the alert kind. For example, "1 of 3 ... license(s)".
+        if (bindingStates.Count(s => s.Phase == HubLicenseOperationalPhase.Valid) > 0
             && invalidCount > 0)
         {
             return $"{invalidCount} of {bindingStates.Count} {label} license(s) on this hub could not be revalidated. "

@@ -12,8 +12,8 @@ public sealed class LicensingClientOptions
 
     public void Validate()
     {
-        if (string.IsNullOrWhiteSpace(BaseUrl) || !Uri.TryCreate(BaseUrl, UriKind.Absolute, out _))
-            throw new InvalidOperationException("LicensingClientOptions.BaseUrl must be an absolute URL.");
+        if (!Uri.TryCreate(BaseUrl, UriKind.Absolute, out var uri) || (uri.Scheme != Uri.UriSchemeHttp && uri.Scheme != Uri.UriSchemeHttps))
+            throw new InvalidOperationException("LicensingClientOptions.BaseUrl must be an absolute http(s) URL.");
         if (RequestTimeout <= TimeSpan.Zero)
             throw new InvalidOperationException("LicensingClientOptions.RequestTimeout must be positive.");
     }
