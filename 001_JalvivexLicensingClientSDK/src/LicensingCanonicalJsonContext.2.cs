@@ -1,4 +1,4 @@
-using Jalvivex.Licensing.ClientSDK.Models;
+using Models;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 

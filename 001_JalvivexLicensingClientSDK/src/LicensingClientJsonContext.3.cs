@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using System.Text.Json.Serialization;
-using Jalvivex.Licensing.ClientSDK.Models;
+using Models;
 
 namespace Jalvivex.Licensing.ClientSDK
 {

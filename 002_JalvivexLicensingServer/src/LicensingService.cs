@@ -702,9 +702,12 @@ public static class LicensingService
             throw;
         }
 
+        // The machine id is derived per subscription, and the random machine signature is the
+        // device's secret for session refresh.
+        var machineId = LicensingFingerprint.DeriveMachineId(request.Fingerprint, idSubscription);
         try
         {
-            ValidateGrantForUse(grant);
+            ValidateGrantForUse(grant, db.Endpoint.FindActiveByMachineId(machineId) is null);
         }
         catch (LicensingException ex)
         {
@@ -712,9 +715,6 @@ public static class LicensingService
             throw;
         }
 
-        // The machine id is derived per subscription, and the random machine signature is the
-        // device's secret for session refresh.
-        var machineId = LicensingFingerprint.DeriveMachineId(request.Fingerprint, idSubscription);
         var machineSignature = PasswordGenerator.GenerateRandomPassword(64);
         var endpointId = Guid.Empty;
 
@@ -1407,13 +1407,14 @@ public static class LicensingService
     /// Checks the grant again after lookup: it must not be revoked, must not be expired at this
     /// moment, and a client-scope grant must have uses left.
     /// </summary>
-    private static void ValidateGrantForUse(ClientAttachGrant grant)
+    private static void ValidateGrantForUse(ClientAttachGrant grant, bool isNewClient)
     {
         if (grant.RevokedAt is not null || grant.ExpiresAt <= LicensingTokenClock.UtcNow)
             throw new LicensingException("Attach grant is revoked or expired.", 401);
-        // Only client-scope grants count uses. Subscription-scope grants can be used any number of
-        // times until they expire or are revoked.
-        if (grant.GrantScope == "client" &&
+        // Only client-scope grants count uses, and only a new client uses one, so a device already
+        // attached re-attaches with its used key. Subscription-scope grants can be used any number
+        // of times until they expire or are revoked.
+        if (isNewClient && grant.GrantScope == "client" &&
             grant.MaxUses.HasValue &&
             grant.UseCount >= grant.MaxUses.Value)
         {

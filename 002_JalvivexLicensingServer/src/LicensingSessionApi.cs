@@ -196,9 +196,8 @@ public static class LicensingSessionApi
         if (IsExpired(expUnix))
             throw new UnauthorizedAccessException();
 
-        // Guid.Parse throws FormatException rather than UnauthorizedAccessException on a malformed
-        // id.
-        var auth = db.Endpoint.GetAuthenticationData(Guid.Parse(rawEndpoint));
+        // A malformed id finds no endpoint, so it is rejected like an unknown one.
+        var auth = Guid.TryParse(rawEndpoint, out var idEndpoint) ? db.Endpoint.GetAuthenticationData(idEndpoint) : null;
         if (auth is null)
             throw new UnauthorizedAccessException();
 
@@ -249,7 +248,7 @@ public static class LicensingSessionApi
         if (rawIpAddress != httpContext.Connection.RemoteIpAddress?.ToString())
             throw new UnauthorizedAccessException();
 
-        var user = db.User.Get(Guid.Parse(rawUserId));
+        var user = Guid.TryParse(rawUserId, out var idUser) ? db.User.Get(idUser) : null;
         if (user is null)
             throw new UnauthorizedAccessException();
 

@@ -106,9 +106,8 @@ internal static class JalvivexEmailTemplates
         var progressRemainingPercent = 100 - progressPercent;
         progressRemainingPercent = Math.Clamp(progressRemainingPercent, 1, 99);
 
-        // This reads the clock a second time, so near a second boundary the expiry can land one
-        // second after the window edge computed from nowUtc.
-        var expiresAt = DateTimeOffset.UtcNow.AddSeconds(secondsRemaining);
+        // Taken from the same clock read as the window, so the expiry is the window edge.
+        var expiresAt = nowUtc.AddSeconds(secondsRemaining);
         var expiresAtUtc = expiresAt.ToString("HH:mm:ss", CultureInfo.InvariantCulture) + " UTC";
 
         return (secondsRemaining, progressPercent, progressRemainingPercent, expiresAtUtc);

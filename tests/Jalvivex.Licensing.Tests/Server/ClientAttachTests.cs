@@ -102,6 +102,7 @@ public sealed class ClientAttachTests(ServerFixture server)
         });
 
         var first = await Attach("pc1", key.RegistrationKey);
+        Assert.Equal(first.MachineId, (await Attach("pc1", key.RegistrationKey)).MachineId);
         Assert.Equal(409, (await Assert.ThrowsAsync<LicensingClientException>(() => Attach("pc2", key.RegistrationKey))).StatusCode);
         Assert.Equal(first.MachineId, (await Attach("pc1")).MachineId);
         await Attach("pc2");
