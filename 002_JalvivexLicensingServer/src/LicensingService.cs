@@ -1405,7 +1405,7 @@ public static class LicensingService
 
     /// <summary>
     /// Checks the grant again after lookup: it must not be revoked, must not be expired at this
-    /// moment, and a client-scope grant must have uses left.
+    /// moment, and a client-scope grant must have uses left for a new client.
     /// </summary>
     private static void ValidateGrantForUse(ClientAttachGrant grant, bool isNewClient)
     {
