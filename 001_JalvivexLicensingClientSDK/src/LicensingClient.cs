@@ -19,7 +19,7 @@ internal sealed class LicensingClient : ILicensingClient
     {
         // The name picks the configuration IHttpClientFactory applies. It must match the name used
         // at registration, or the factory hands back a client with default settings.
-        _httpClient = httpClientFactory.CreateClient("Jalvivex.Licensing.ClientSDK");
+        _httpClient = httpClientFactory.CreateClient(ServiceCollectionExtensions.HttpClientName);
         _options = options.Value;
         // Validate runs once, when the client is built, before any request reads _options.
         _options.Validate();
@@ -73,7 +73,7 @@ internal sealed class LicensingClient : ILicensingClient
             throw new ArgumentException("productSlug is required", nameof(productSlug));
         }
 
-        var response = await LicensingHttp.SendAsync<List<LicenseEntitlementResponse>>(
+        return await LicensingHttp.SendAsync<List<LicenseEntitlementResponse>>(
             _httpClient,
             HttpMethod.Get,
             $"licensing/entitlements?productSlug={Uri.EscapeDataString(productSlug)}",
@@ -84,7 +84,6 @@ internal sealed class LicensingClient : ILicensingClient
             userAuthToken,
             null,
             cancellationToken).ConfigureAwait(false);
-        return response;
     }
 
     public Task<BindLicenseResponse> BindHubAsync(BindLicenseRequest request, string userAuthToken, AuthInfo? authInfo = null, CancellationToken cancellationToken = default)
@@ -113,7 +112,7 @@ internal sealed class LicensingClient : ILicensingClient
         }
 
         // Hub confirmation sends no user token. The named arguments leave authInfo at its default.
-        var signed = await WrapAndVerifyAsync(LicensingHttp.SendAsync<SignedResponse<ConfirmHubBindingResponse>>(
+        return await WrapAndVerifyAsync(LicensingHttp.SendAsync<SignedResponse<ConfirmHubBindingResponse>>(
             _httpClient,
             HttpMethod.Post,
             "licensing/bindings/confirm",
@@ -123,7 +122,6 @@ internal sealed class LicensingClient : ILicensingClient
             LicensingRequestJsonContext.Default.ConfirmHubBindingRequest,
             userAuthToken: null,
             cancellationToken: cancellationToken));
-        return signed;
     }
 
     public async Task<ConfirmHubBindingBatchResponse> ConfirmHubBindingsBatchAsync(ConfirmHubBindingBatchRequest request, CancellationToken cancellationToken = default)
@@ -133,7 +131,7 @@ internal sealed class LicensingClient : ILicensingClient
             throw new ArgumentNullException(nameof(request));
         }
 
-        var signed = await WrapAndVerifyAsync(LicensingHttp.SendAsync<SignedResponse<ConfirmHubBindingBatchResponse>>(
+        return await WrapAndVerifyAsync(LicensingHttp.SendAsync<SignedResponse<ConfirmHubBindingBatchResponse>>(
             _httpClient,
             HttpMethod.Post,
             "licensing/bindings/confirm-batch",
@@ -143,7 +141,6 @@ internal sealed class LicensingClient : ILicensingClient
             LicensingRequestJsonContext.Default.ConfirmHubBindingBatchRequest,
             userAuthToken: null,
             cancellationToken: cancellationToken));
-        return signed;
     }
 
     public async Task ReleaseHubBindingAsync(ReleaseHubBindingRequest request, string userAuthToken, AuthInfo? authInfo = null, CancellationToken cancellationToken = default)
